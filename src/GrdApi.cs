@@ -335,6 +335,42 @@ public sealed class GrdlicApi
         }
 
         /// <summary>
+        /// Opens a session with the feature in a license that the
+        /// visibility and vendor codes give access to.
+        /// </summary>
+        /// <param name="visibility">visibility class</param>
+        /// <param name="codes">vendor codes</param>
+        /// <returns>OK, if successful, or error code</returns>
+        public unsafe Status Login(Visibility visibility, VendorCodes codes)
+        {
+            if (GrdFeatureLoginInvoker == null)
+                GrdFeatureLoginInvoker = new PlatformInvoker("GrdFeatureLogin", GrdDllName, typeof(Status),
+                    new Type[] { typeof(IntPtr), typeof(IntPtr), typeof(uint), typeof(IntPtr) },
+                    CallingConvention.Winapi, CharSet.Auto);
+
+            IntPtr codesPtr = IntPtr.Zero;
+            GrdVendorCodes grdCodes;
+            if (codes != null) {
+                grdCodes = getRawVendorCodes(codes);
+                codesPtr = new IntPtr(&grdCodes);
+            }
+
+            IntPtr visibilityPtr = IntPtr.Zero;
+            GrdVisibility grdVis;
+            if (visibility != null) {
+                grdVis = getRawVisibility(visibility);
+                visibilityPtr = new IntPtr(&grdVis);
+            }
+
+            uint handle;
+            Status status = (Status)GrdFeatureLoginInvoker.Invoke(
+                new object[] { visibilityPtr, codesPtr, m_number, new IntPtr(&handle) });
+            if (status == Status.OK)
+                m_handle = handle;
+            return status;
+        }
+
+        /// <summary>
         /// Closes a session with the feature and releases it.
         /// </summary>
         /// <returns>OK, if successful, or error code</returns>
