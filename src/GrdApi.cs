@@ -894,10 +894,9 @@ public sealed class GrdlicApi
                     CallingConvention.Winapi, CharSet.Auto);
 
             outRequest = null;
-            Status status = Status.OK;
             uint size = 0;
             byte* buf;
-            status = (Status)GrdLicenseCreateActivationRequestInvoker.Invoke(
+            Status status = (Status)GrdLicenseCreateActivationRequestInvoker.Invoke(
                 new object[] { new IntPtr(&buf), new IntPtr(&size) });
             if (status != Status.OK)
                 return status;
